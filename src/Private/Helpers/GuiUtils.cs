@@ -1,0 +1,92 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using Daldevel.Utils;
+
+namespace Daldevel.Private.Helpers
+{
+    public static class GuiUtils
+    {
+
+        #region  Public Functions 
+
+        public static void ApplyPasswordChar(TextBox aTextBox)
+        {
+            if (aTextBox == null)
+            {
+                return;
+            }
+            // Wingdings with charset 2 (symbol), in which the password character 'l' shows as a
+            // filled circle.
+            aTextBox.Font = new Font("Wingdings", 8.25F, FontStyle.Regular, GraphicsUnit.Point, 2);
+            aTextBox.PasswordChar = 'l';
+        }
+
+        /// <summary>
+        /// Sets up a read-only, single full-row selection grid with a fixed 20 px header and 18 px
+        /// rows. A null grid throws NullReferenceException.
+        /// </summary>
+        public static void InitializeDataGridView(DataGridView aDataGridView)
+        {
+            aDataGridView.AutoGenerateColumns = false;
+            aDataGridView.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+            aDataGridView.AllowUserToAddRows = false;
+            aDataGridView.AllowUserToDeleteRows = false;
+            aDataGridView.AllowUserToResizeRows = false;
+            aDataGridView.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
+            aDataGridView.ColumnHeadersHeight = 20;
+            aDataGridView.RowHeadersVisible = false;
+            aDataGridView.RowHeadersWidthSizeMode = DataGridViewRowHeadersWidthSizeMode.DisableResizing;
+            aDataGridView.BackgroundColor = SystemColors.Window;
+            aDataGridView.ShowCellErrors = false;
+            aDataGridView.ShowRowErrors = false;
+            aDataGridView.ShowCellToolTips = true;
+            // Tab moves focus out of the grid instead of between cells.
+            aDataGridView.StandardTab = true;
+            aDataGridView.ReadOnly = true;
+            aDataGridView.MultiSelect = false;
+            aDataGridView.RowTemplate.Height = 18;
+            aDataGridView.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.False;
+            aDataGridView.GridColor = SystemColors.Control;
+            aDataGridView.BorderStyle = BorderStyle.Fixed3D;
+            aDataGridView.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.Single;
+        }
+
+        public static void FixUpOutOfScreen(Form aForm)
+        {
+            if (aForm == null)
+            {
+                return;
+            }
+
+            // A left or top edge at or below 0 counts as off-screen, so a form sitting exactly at
+            // 0 is recentred.
+            if (aForm.Left <= 0 || aForm.Left >= Screen.FromControl(aForm).WorkingArea.Width)
+            {
+                WinFormsUtils.CenterScreen(aForm);
+            }
+
+            if (aForm.Top <= 0 || aForm.Top >= Screen.FromControl(aForm).WorkingArea.Height)
+            {
+                WinFormsUtils.CenterScreen(aForm);
+            }
+        }
+
+        /// <summary>
+        /// Fuchsia is used as the transparency key. The bitmap is changed in place, and the same
+        /// instance is returned.
+        /// </summary>
+        public static Bitmap GetTransparentImage(Bitmap aBitmap)
+        {
+            if (aBitmap == null)
+            {
+                return null;
+            }
+
+            aBitmap.MakeTransparent(Color.Fuchsia);
+            return aBitmap;
+        }
+
+        #endregion
+    }
+}
