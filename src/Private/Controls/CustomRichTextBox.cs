@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace Daldevel.Private.Controls
+{
+    public class CustomRichTextBox : RichTextBox
+    {
+    }
+}
