@@ -1,7 +1,5 @@
 using System.Linq;
 using System.Text;
-using Daldevel.Win32;
-using Daldevel.TcpSpy.Delegate;
 using Daldevel.TcpSpy.Business;
 using System.IO;
 

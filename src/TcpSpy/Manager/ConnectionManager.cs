@@ -138,9 +138,10 @@ namespace Daldevel.TcpSpy.Manager
 		}
 
 		/// <summary>
-		/// Accept callback. It sets up the accepted client, connects to the destination and starts
-		/// both receive loops. It then posts the next accept on the listener passed as state, so
-		/// one accept is pending at a time.
+		/// Accept callback. It posts the next accept on the listener passed as state as soon as the
+		/// client is accepted, so one accept is pending at a time and a client whose destination
+		/// can't be reached doesn't stop the relay. It then sets up the client, connects to the
+		/// destination and starts both receive loops.
 		/// </summary>
 		private static void HandleOpenCallBack(IAsyncResult aAsyncResult)
 		{
@@ -153,6 +154,11 @@ namespace Daldevel.TcpSpy.Manager
 			{
 				var ns = (Socket) aAsyncResult.AsyncState;
 				connectionDetails.ReceptionSocket = ns.EndAccept(aAsyncResult);
+
+				// StaticSocket is null after Stop, which ends the accept chain.
+				if (StaticSocket != null)
+					StaticSocket.BeginAccept(new AsyncCallback(HandleOpenCallBack), aAsyncResult.AsyncState);
+
 				// With linger on, Close waits up to 10 seconds for unsent data to drain.
 				connectionDetails.ReceptionSocket.LingerState = new LingerOption(true, 10);
 				connectionDetails.ReceptionSocket.ReceiveBufferSize = BUFFER_SIZE;
@@ -181,12 +187,6 @@ namespace Daldevel.TcpSpy.Manager
 					connectionDetails.SendSocket.BeginReceive(connectionDetails.SendBuffer, 0, connectionDetails.SendBuffer.Length, SocketFlags.None, new AsyncCallback(HandleSendingCallBack),
 					                                          connectionDetails);
 				}
-				else
-					return;
-
-				// StaticSocket is null after Stop, which ends the accept chain.
-				if (StaticSocket != null)
-					StaticSocket.BeginAccept(new AsyncCallback(HandleOpenCallBack), aAsyncResult.AsyncState);
 			}
 			catch (Exception exc)
 			{
@@ -194,8 +194,7 @@ namespace Daldevel.TcpSpy.Manager
 			}
 			finally
 			{
-				// Runs on every exit, including the early return, so a connection marked by an
-				// error above is still closed.
+				// Runs on every exit, so a connection marked by an error above is still closed.
 				VerifyConnection(connectionDetails);
 			}
 		}

@@ -1,0 +1,7 @@
+namespace Daldevel.TcpSpy.Configurations
+{
+    public enum Version
+    {
+        Evaluation
+    }
+}

@@ -1,0 +1,9 @@
+namespace Structures
+{
+    public enum HttpCompressionMode
+    {
+        None,
+        GZip,
+        Deflate
+    }
+}
