@@ -22,7 +22,7 @@ case "${1:-}" in
         packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
         runner="$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
         set +e
-        display mono "$runner" tests/bin/Debug/Tests.dll -parallel none -noappdomain | tee tests/bin/test-output.txt
+        display timeout 600 mono "$runner" tests/bin/Debug/Tests.dll -parallel none -noappdomain | tee tests/bin/test-output.txt
         status=${PIPESTATUS[0]}
         set -e
         # One plain closing line: "Tests: N passed, N failed".

@@ -147,11 +147,9 @@ namespace Tests
                     }
                 }
             }
-            catch (SocketException)
+            catch (Exception)
             {
-            }
-            catch (ObjectDisposedException)
-            {
+                // Stopped, even before its first accept.
             }
         }
     }

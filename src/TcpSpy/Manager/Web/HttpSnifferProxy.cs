@@ -73,6 +73,10 @@ namespace Daldevel.TcpSpy.Manager.Web
             catch (ObjectDisposedException)
             {
             }
+            catch (InvalidOperationException)
+            {
+                // The listener was stopped before its first accept.
+            }
         }
 
         /// <summary>
