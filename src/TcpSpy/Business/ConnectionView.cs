@@ -58,7 +58,7 @@ namespace Daldevel.TcpSpy.Business
                 view.StartTime = TimeAt(fReceivedTimes, requestOffset);
                 view.BytesReceived = request.Length;
                 view.WebContentType = string.Empty;
-                view.WebMethodName = request.GetHeader("SOAPAction").Trim('"');
+                view.WebMethodName = request.Headers["SOAPAction"].Trim('"');
                 if (Core.Options.FlattenWebMethodName)
                     view.WebMethodName = view.WebMethodName.Substring(view.WebMethodName.LastIndexOf('/') + 1);
 
@@ -66,10 +66,10 @@ namespace Daldevel.TcpSpy.Business
                 if (response != null)
                 {
                     if (requests.Count == 0)
-                        fDataHttpCompression = GetCompression(response.GetHeader("Content-Encoding"));
+                        fDataHttpCompression = GetCompression(response.Headers["Content-Encoding"]);
 
                     view.HttpCode = response.StatusCode;
-                    view.WebContentType = response.GetHeader("Content-Type");
+                    view.WebContentType = response.Headers["Content-Type"];
                     view.BytesSent = response.Length;
                     responseOffset += response.Length;
                     view.Duration = (long)(TimeAt(fSentTimes, responseOffset - 1) - view.StartTime).TotalMilliseconds;

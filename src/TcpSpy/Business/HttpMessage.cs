@@ -1,8 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using Daldevel.TcpSpy.Manager.Web;
 
 namespace Daldevel.TcpSpy.Business
 {
@@ -13,19 +13,7 @@ namespace Daldevel.TcpSpy.Business
     /// </summary>
     internal class HttpMessage
     {
-        #region Private Members
-
-        private readonly Dictionary<string, string> fHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-
-        #endregion
-
         #region Public Methods
-
-        public string GetHeader(string aName)
-        {
-            string value;
-            return fHeaders.TryGetValue(aName, out value) ? value : string.Empty;
-        }
 
         /// <summary>
         /// Reads the message that starts at aOffset. Returns null when there is none: no bytes left,
@@ -37,29 +25,28 @@ namespace Daldevel.TcpSpy.Business
             if (headerEnd < 0)
                 return null;
 
-            string[] lines = Encoding.GetEncoding("ISO-8859-1").GetString(aData, aOffset, headerEnd - aOffset).Split(new[] { "\r\n" }, StringSplitOptions.None);
-            string[] firstLine = lines[0].Split(new[] { ' ' }, 3);
+            string block = Encoding.GetEncoding("ISO-8859-1").GetString(aData, aOffset, headerEnd - aOffset);
+            string[] firstLine = block.Split(new[] { "\r\n" }, 2, StringSplitOptions.None)[0].Split(new[] { ' ' }, 3);
             HttpMessage message = new HttpMessage();
+            bool bodyToEnd = false;
 
             if (aResponse)
             {
                 int statusCode;
                 if (firstLine.Length < 2 || !firstLine[0].StartsWith("HTTP/") || !int.TryParse(firstLine[1], out statusCode))
                     return null;
-                message.StatusCode = statusCode;
+                HttpResponseHeaders headers = new HttpResponseHeaders(block);
+                message.Headers = headers;
+                message.StatusCode = headers.StatusCode;
+                bodyToEnd = headers.CanHaveBody;
             }
             else
             {
                 if (firstLine.Length != 3 || !firstLine[2].StartsWith("HTTP/") || firstLine[0].Length == 0)
                     return null;
-                message.Target = firstLine[1];
-            }
-
-            for (int i = 1; i < lines.Length; i++)
-            {
-                int colon = lines[i].IndexOf(':');
-                if (colon > 0)
-                    message.fHeaders[lines[i].Substring(0, colon).Trim()] = lines[i].Substring(colon + 1).Trim();
+                HttpRequestHeaders headers = new HttpRequestHeaders(block);
+                message.Headers = headers;
+                message.Target = headers.RequestPath;
             }
 
             int bodyStart = headerEnd + 4;
@@ -67,15 +54,15 @@ namespace Daldevel.TcpSpy.Business
             int end;
             int contentLength;
 
-            if (message.GetHeader("Transfer-Encoding").IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (message.Headers.IsChunked)
             {
                 end = ReadChunks(aData, bodyStart, body);
             }
             else
             {
-                if (int.TryParse(message.GetHeader("Content-Length"), NumberStyles.None, CultureInfo.InvariantCulture, out contentLength))
+                if (int.TryParse(message.Headers["Content-Length"], NumberStyles.None, CultureInfo.InvariantCulture, out contentLength))
                     end = (int)Math.Min(aData.Length, (long)bodyStart + contentLength);
-                else if (aResponse && message.StatusCode >= 200 && message.StatusCode != 204 && message.StatusCode != 304)
+                else if (bodyToEnd)
                     end = aData.Length;
                 else
                     end = bodyStart;
@@ -143,6 +130,8 @@ namespace Daldevel.TcpSpy.Business
         #region Public Properties
 
         public byte[] Body { get; private set; }
+
+        public HttpHeaders Headers { get; private set; }
 
         /// <summary>
         /// How many bytes the whole message takes, header block and body as they were sent.

@@ -58,6 +58,14 @@ namespace Daldevel.TcpSpy.Manager.Web
         #region Public Properties
 
         /// <summary>
+        /// True when the body is sent in chunks.
+        /// </summary>
+        public bool IsChunked
+        {
+            get { return this["Transfer-Encoding"].IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0; }
+        }
+
+        /// <summary>
         /// The first field of that name, or "" when there is none. Setting replaces every field of
         /// that name by one at the end.
         /// </summary>
@@ -151,6 +159,14 @@ namespace Daldevel.TcpSpy.Manager.Web
         #endregion
 
         #region Public Properties
+
+        /// <summary>
+        /// False for the statuses that never have a body: 1xx, 204 and 304.
+        /// </summary>
+        public bool CanHaveBody
+        {
+            get { return StatusCode >= 200 && StatusCode != 204 && StatusCode != 304; }
+        }
 
         public string HttpVersion { get; private set; }
 

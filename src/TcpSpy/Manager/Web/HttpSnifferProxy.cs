@@ -130,7 +130,7 @@ namespace Daldevel.TcpSpy.Manager.Web
             MemoryStream body = new MemoryStream();
             long length;
 
-            if (aHeaders["Transfer-Encoding"].IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (aHeaders.IsChunked)
             {
                 int size;
                 while ((size = int.Parse(ReadLine(aInput, body).Split(';')[0].Trim(), NumberStyles.HexNumber, CultureInfo.InvariantCulture)) > 0)
@@ -163,8 +163,10 @@ namespace Daldevel.TcpSpy.Manager.Web
             while ((value = aInput.ReadByte()) >= 0)
             {
                 block.WriteByte((byte)value);
-                if (block.Length >= 4 && fLatin1.GetString(block.GetBuffer(), (int)block.Length - 4, 4) == "\r\n\r\n")
-                    return fLatin1.GetString(block.GetBuffer(), 0, (int)block.Length - 4);
+                byte[] bytes = block.GetBuffer();
+                int length = (int)block.Length;
+                if (length >= 4 && bytes[length - 4] == '\r' && bytes[length - 3] == '\n' && bytes[length - 2] == '\r' && bytes[length - 1] == '\n')
+                    return fLatin1.GetString(bytes, 0, length - 4);
             }
             return null;
         }
@@ -247,8 +249,7 @@ namespace Daldevel.TcpSpy.Manager.Web
                 aSession.Response.Headers = new HttpResponseHeaders(responseBlock);
                 aSession.RaiseUpdateSession();
 
-                int status = aSession.Response.Headers.StatusCode;
-                bool toClose = aSession.Request.Headers.Method != "HEAD" && status >= 200 && status != 204 && status != 304;
+                bool toClose = aSession.Request.Headers.Method != "HEAD" && aSession.Response.Headers.CanHaveBody;
                 aSession.ResponseBodyBytes = ReadBody(serverInput, aSession.Response.Headers, toClose);
                 Write(aClient, fLatin1.GetBytes(responseBlock + "\r\n\r\n"), aSession.ResponseBodyBytes);
             }
