@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Daldevel.TcpSpy;
 using Daldevel.TcpSpy.Business;
@@ -180,10 +183,10 @@ namespace Tests
         }
 
         [Fact]
-        public void UnreachableDestinationDropsTheClientButNotTheRelay()
+        public void EndedConnectionsAreClosedOnBothSidesOnce()
         {
             List<string> events = new List<string>();
-            EventHandler<ConnectionStatusEventArgs> closed = (sender, e) => { lock (events) events.Add("closed " + e.BytesReceived); };
+            EventHandler<ConnectionStatusEventArgs> closed = (sender, e) => { lock (events) events.Add("closed " + e.BytesReceived + " " + e.BytesSent); };
             EventHandler<WriteMessageEventArgs> logged = (sender, e) => { lock (events) events.Add(e.Message); };
             TestServer.ResetOptions();
             Core.Options.SourcePort = TestServer.FreePort();
@@ -193,13 +196,43 @@ namespace Tests
             try
             {
                 ConnectionManager.Start();
+                // An unreachable destination drops the client but not the relay.
                 Assert.ThrowsAny<Exception>(() => TestServer.Get("http://127.0.0.1:" + Core.Options.SourcePort + "/"));
-                Assert.True(TestServer.WaitFor(() => { lock (events) return events.Contains("closed 0"); }));
+                Assert.True(TestServer.WaitFor(() => { lock (events) return events.Contains("closed 0 0"); }));
                 Assert.Contains(events, m => m.StartsWith("Unable to connect to 127.0.0.1:" + Core.Options.DestinationPort));
 
-                using (new TestServer(Core.Options.DestinationPort, TestServer.Response("", Encoding.ASCII.GetBytes("second"))))
+                // A destination that answers and closes first: the client reads the answer, then 0.
+                byte[] answer = TestServer.Response("", Encoding.ASCII.GetBytes("second"));
+                using (new TestServer(Core.Options.DestinationPort, answer))
+                using (TcpClient client = new TcpClient("127.0.0.1", Core.Options.SourcePort) { ReceiveTimeout = 5000 })
+                using (MemoryStream received = new MemoryStream())
                 {
-                    Assert.Equal("second", Encoding.ASCII.GetString(TestServer.Get("http://127.0.0.1:" + Core.Options.SourcePort + "/")));
+                    client.GetStream().Write(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\n\r\n"), 0, 18);
+                    client.GetStream().CopyTo(received);
+                    Assert.Equal(answer, received.ToArray());
+                }
+
+                // A client that closes first: the destination reads 0, and the close is reported once.
+                TcpListener destination = new TcpListener(IPAddress.Loopback, Core.Options.DestinationPort);
+                destination.Start();
+                try
+                {
+                    TcpClient client = new TcpClient("127.0.0.1", Core.Options.SourcePort);
+                    client.GetStream().Write(new byte[5], 0, 5);
+                    using (TcpClient server = destination.AcceptTcpClient())
+                    {
+                        server.ReceiveTimeout = 5000;
+                        Assert.Equal(5, server.GetStream().Read(new byte[10], 0, 10));
+                        client.Close();
+                        Assert.Equal(0, server.GetStream().Read(new byte[10], 0, 10));
+                        Thread.Sleep(500);
+                        lock (events)
+                            Assert.Single(events, "closed 5 0");
+                    }
+                }
+                finally
+                {
+                    destination.Stop();
                 }
             }
             finally

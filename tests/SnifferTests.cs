@@ -95,7 +95,7 @@ namespace Tests
         }
 
         [Fact]
-        public void UnreachableHostGetsABadGatewayAnswer()
+        public void FailedRelaysStillFinishTheirSessions()
         {
             string url = "http://127.0.0.1:" + TestServer.FreePort() + "/";
             Assert.StartsWith("HTTP/1.1 502 Bad Gateway\r\n", Encoding.UTF8.GetString(TestServer.GetThroughProxy(url, proxyPort)));
@@ -103,6 +103,22 @@ namespace Tests
             Assert.Equal(new[] { "add " + url, "finish" }, sessionEvents);
             Assert.Equal("opened " + url, seen[0]);
             Assert.Equal(502, finished[0].Response.Headers.StatusCode);
+
+            // A server that closes before the end of its body.
+            lock (events)
+            {
+                events.Clear();
+                finished.Clear();
+            }
+            sessionEvents.Clear();
+            using (TestServer server = new TestServer(0, Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 10\r\n\r\nshort")))
+            {
+                url = "http://127.0.0.1:" + server.Port + "/cut";
+                Assert.Empty(TestServer.GetThroughProxy(url, proxyPort));
+                seen = Events();
+                Assert.Equal(new[] { "add " + url, "update 200", "finish" }, sessionEvents);
+                Assert.Equal("closed " + finished[0].BytesReceived + " " + finished[0].BytesSent, seen[seen.Length - 1]);
+            }
         }
 
         [Fact]

@@ -12,6 +12,7 @@ namespace Daldevel.TcpSpy.Manager
     {
         #region Private Members
 
+        private bool fClosed;
         private EndPoint fConnectionSendAddress;
         private Socket fReceptionSocket;
         private readonly Guid fSessionID = Guid.NewGuid();
@@ -62,6 +63,29 @@ namespace Daldevel.TcpSpy.Manager
 
         #endregion
 
+        #region Private Methods
+
+        /// <summary>
+        /// An empty send is queued behind the sends already posted, and the socket is closed when
+        /// it completes. A socket that can't send any more is closed at once.
+        /// </summary>
+        private static void CloseAfterSends(Socket aSocket)
+        {
+            if (aSocket == null)
+                return;
+
+            try
+            {
+                aSocket.BeginSend(new byte[0], 0, 0, SocketFlags.None, aResult => aSocket.Close(), null);
+            }
+            catch (Exception)
+            {
+                aSocket.Close();
+            }
+        }
+
+        #endregion
+
         #region Public Properties
 
         public long BytesReceived { get; set; }
@@ -70,7 +94,23 @@ namespace Daldevel.TcpSpy.Manager
 
         public bool CanCloseConnection { get; set; }
 
-        public bool Closed { get; set; }
+        /// <summary>
+        /// Setting it to true closes both sockets, each once the data already posted to it is sent,
+        /// so each peer gets every byte and then the close.
+        /// </summary>
+        public bool Closed
+        {
+            get { return fClosed; }
+            set
+            {
+                fClosed = value;
+                if (value)
+                {
+                    CloseAfterSends(fReceptionSocket);
+                    CloseAfterSends(SendSocket);
+                }
+            }
+        }
 
         public EndPoint ConnectionSendAddress
         {

@@ -266,8 +266,8 @@ namespace Daldevel.TcpSpy.Manager
 		}
 
 		/// <summary>
-		/// Mirror of HandleReceivingCallBack for the destination side. Zero bytes ends this loop
-		/// without calling CloseConnection.
+		/// Mirror of HandleReceivingCallBack for the destination side: zero bytes, as when the
+		/// destination closes, closes the connection after the data already relayed to the client.
 		/// </summary>
 		public static void HandleSendingCallBack(IAsyncResult aResult)
 		{
@@ -290,6 +290,7 @@ namespace Daldevel.TcpSpy.Manager
 
 				if (bytesRead == 0)
 				{
+					CloseConnection(connectionDetails);
 					return;
 				}
 
@@ -406,8 +407,9 @@ namespace Daldevel.TcpSpy.Manager
 		}
 
 		/// <summary>
-		/// Marks the connection closed, stamps the end time and raises ConnectionClosed.
-		/// Disposed-object and invalid-operation exceptions raised meanwhile are ignored.
+		/// Marks the connection closed, which closes both sockets, stamps the end time and raises
+		/// ConnectionClosed. Both receive loops end here, so only the first call for a connection
+		/// does it. Disposed-object and invalid-operation exceptions raised meanwhile are ignored.
 		/// </summary>
 		public static void CloseConnection(ConnectionDetails aConnectionDetails)
 		{
@@ -416,7 +418,12 @@ namespace Daldevel.TcpSpy.Manager
 
 			try
 			{
-				aConnectionDetails.Closed = true;
+				lock (aConnectionDetails)
+				{
+					if (aConnectionDetails.Closed)
+						return;
+					aConnectionDetails.Closed = true;
+				}
 				aConnectionDetails.EndTime = DateTime.Now;
 
 				OnConnectionClosed(new ConnectionStatusEventArgs(aConnectionDetails.ToString(), aConnectionDetails.SessionID, aConnectionDetails.BytesReceived, aConnectionDetails.BytesSent, aConnectionDetails.StartTime, aConnectionDetails.EndTime));

@@ -201,19 +201,26 @@ namespace Daldevel.TcpSpy.Manager.Web
             session.Url = session.Request.Headers.RequestPath;
             session.StartTime = DateTime.Now;
             session.RaiseAddSession();
-            session.RequestBodyBytes = ReadBody(clientInput, session.Request.Headers, false);
 
-            Uri uri;
-            if (session.Request.Headers.Method == "CONNECT" || !Uri.TryCreate(session.Url, UriKind.Absolute, out uri) || uri.Scheme != Uri.UriSchemeHttp)
+            // A relay that throws still finishes the session, with what was read so far.
+            try
             {
-                Answer(session, aClient, 501, "Not Implemented", "Only plain HTTP requests with an absolute URL are relayed.");
-            }
-            else
-            {
-                RelayToServer(session, uri, requestBlock, aClient);
-            }
+                session.RequestBodyBytes = ReadBody(clientInput, session.Request.Headers, false);
 
-            session.RaiseFinishSession();
+                Uri uri;
+                if (session.Request.Headers.Method == "CONNECT" || !Uri.TryCreate(session.Url, UriKind.Absolute, out uri) || uri.Scheme != Uri.UriSchemeHttp)
+                {
+                    Answer(session, aClient, 501, "Not Implemented", "Only plain HTTP requests with an absolute URL are relayed.");
+                }
+                else
+                {
+                    RelayToServer(session, uri, requestBlock, aClient);
+                }
+            }
+            finally
+            {
+                session.RaiseFinishSession();
+            }
         }
 
         private static void RelayToServer(HttpSnifferSession aSession, Uri aUri, string aRequestBlock, Stream aClient)

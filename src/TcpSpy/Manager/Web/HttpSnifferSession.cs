@@ -30,13 +30,14 @@ namespace Daldevel.TcpSpy.Manager.Web
         }
 
         /// <summary>
-        /// The response is over: stamps EndTime and the byte counts, as header and body bytes.
+        /// The response is over: stamps EndTime and the byte counts, as header and body bytes. A
+        /// body that was not read counts as 0.
         /// </summary>
         public void RaiseFinishSession()
         {
             EndTime = DateTime.Now;
-            BytesReceived = Request.Headers.ToByteArray(true, true, true).Length + RequestBodyBytes.Length;
-            BytesSent = (Response.Headers == null ? 0 : Response.Headers.ToByteArray(true, true).Length) + ResponseBodyBytes.Length;
+            BytesReceived = Request.Headers.ToByteArray(true, true, true).Length + (RequestBodyBytes == null ? 0 : RequestBodyBytes.Length);
+            BytesSent = (Response.Headers == null ? 0 : Response.Headers.ToByteArray(true, true).Length) + (ResponseBodyBytes == null ? 0 : ResponseBodyBytes.Length);
             if (OnFinishSession != null)
                 OnFinishSession(this, EventArgs.Empty);
         }
