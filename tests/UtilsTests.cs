@@ -121,6 +121,14 @@ namespace Tests
             Assert.True(DataSetUtils.DataTableHasChanges(dataSet, "Items"));
             Assert.Equal("", DataSetUtils.ReadValueAsString(row, "When"));
             Assert.Null(DataSetUtils.ReadValueAsString(row, "Missing", true));
+
+            // A property without a column is skipped, not the end of the fill.
+            DataTable partial = new DataTable();
+            partial.Columns.Add("Name", typeof(string));
+            partial.Columns.Add("When", typeof(DateTime));
+            DataRow partialRow = partial.NewRow();
+            DataSetUtils.FillDataRowFromObject(typeof(Item), partialRow, new Item { Name = "ink", Count = 5, When = new DateTime(2024, 1, 1) });
+            Assert.Equal(new DateTime(2024, 1, 1), partialRow["When"]);
         }
 
         [Fact]
@@ -129,6 +137,7 @@ namespace Tests
             Assert.Equal("Server=x;Database=master;", SqlClientUtils.ChangeConnectionStringDatabaseToMaster("Server=x;Initial Catalog=y"));
             Assert.Equal("Server=x;Database=z;", SqlClientUtils.ChangeConnectionStringDatabase("Server=x;database=y", "z"));
             Assert.Equal("Server=x", SqlClientUtils.ChangeConnectionStringDatabase("Server=x", ""));
+            Assert.Equal("Data Source=srv;Database=master; Integrated Security=True;", SqlClientUtils.ChangeConnectionStringDatabaseToMaster("Data Source=srv; Initial Catalog=shop; Integrated Security=True"));
         }
 
         [Fact]

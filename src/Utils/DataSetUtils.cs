@@ -134,7 +134,7 @@ namespace Daldevel.Utils
 
                 if (dataColumn == null)
                 {
-                    return;
+                    continue;
                 }
 
                 object value = propertyInfo.GetValue(obj, null);

@@ -136,10 +136,10 @@ namespace Daldevel.Utils
 
 			foreach (string variablesSection in variablesSections)
 			{
-				// The match is on a prefix, so any other key starting with "Database" is also
-				// replaced.
-				if (variablesSection.StartsWith("Database", StringComparison.InvariantCultureIgnoreCase) ||
-					variablesSection.StartsWith("Initial Catalog", StringComparison.InvariantCultureIgnoreCase))
+				// The match is on a prefix after any leading spaces, so any other key starting with
+				// "Database" is also replaced.
+				if (variablesSection.TrimStart().StartsWith("Database", StringComparison.InvariantCultureIgnoreCase) ||
+					variablesSection.TrimStart().StartsWith("Initial Catalog", StringComparison.InvariantCultureIgnoreCase))
 				{
 					stringBuilder.Append(string.Format("Database={0}", databaseName));
 				}
