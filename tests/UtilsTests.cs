@@ -79,6 +79,7 @@ namespace Tests
         {
             byte[] bytes = BinarySerializationUtils.SaveObjectToBytes(new List<int> { 1, 2, 3 });
             Assert.Equal(new List<int> { 1, 2, 3 }, BinarySerializationUtils.LoadObjectFromBytes<List<int>>(bytes, false));
+            Assert.Equal(new List<int> { 1, 2, 3 }, BinarySerializationUtils.LoadObjectFromString(Convert.ToBase64String(bytes), typeof(List<int>), false));
             Assert.NotNull(BinarySerializationUtils.LoadObjectFromBytes<Item>(null, true));
         }
 

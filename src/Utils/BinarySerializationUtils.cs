@@ -83,6 +83,9 @@ namespace Daldevel.Utils
             }
         }
 
+        /// <summary>
+        /// The string is the serialized bytes as Base64 text.
+        /// </summary>
         public static object LoadObjectFromString(string str, Type type, bool createAnInstanceIfNotExists)
         {
             if (String.IsNullOrEmpty(str))
@@ -99,7 +102,7 @@ namespace Daldevel.Utils
 
             BinaryFormatter formatter = new BinaryFormatter();
 
-            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(str)))
+            using (MemoryStream stream = new MemoryStream(Convert.FromBase64String(str)))
             {
                 return formatter.Deserialize(stream);
             }

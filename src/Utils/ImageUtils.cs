@@ -10,12 +10,12 @@ namespace Daldevel.Utils
 		{
 			get
 			{
-				IntPtr[] icons = new IntPtr[1];
 				IntPtr[] resIds = new IntPtr[1];
 				const string library = "shell32.dll";
 				// This is an index into shell32.dll's icon resources.
 				const int iconIndex = 34;
-				WinAPI.ExtractIconEx(System.Environment.SystemDirectory + @"\" + library, iconIndex, icons, resIds, 1);
+				// Only the small icon is extracted: no large-icon array is passed.
+				WinAPI.ExtractIconEx(System.Environment.SystemDirectory + @"\" + library, iconIndex, null, resIds, 1);
 
 				// Reads the small-icon array of ExtractIconEx.
 				return Icon.FromHandle(resIds[0]);
@@ -57,8 +57,10 @@ namespace Daldevel.Utils
 			}
 
 			Bitmap bitmap = new Bitmap(icon.Size.Width, icon.Size.Height);
-			Graphics graphics = Graphics.FromImage(bitmap);
-			graphics.DrawIcon(icon, 0, 0);
+			using (Graphics graphics = Graphics.FromImage(bitmap))
+			{
+				graphics.DrawIcon(icon, 0, 0);
+			}
 
 			return bitmap;
 		}
@@ -104,9 +106,12 @@ namespace Daldevel.Utils
 			g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
 			g.DrawImage(img, x, y, w, h);
 			g.Flush();
+			g.Dispose();
 
-			// GetHicon creates an unmanaged handle that Icon.FromHandle does not free.
-			return Icon.FromHandle(squareImage.GetHicon());
+			// GetHicon creates an unmanaged handle of its own, which Icon.FromHandle does not free.
+			IntPtr iconHandle = squareImage.GetHicon();
+			squareImage.Dispose();
+			return Icon.FromHandle(iconHandle);
 		}
 	}
 }

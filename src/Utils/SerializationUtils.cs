@@ -168,9 +168,9 @@ namespace Daldevel.Utils
 			using (MemoryStream memoryStream = new MemoryStream())
 			{
 				xmlSerializer.Serialize(memoryStream, value, namespaces);
-				// The bytes can start with a UTF-8 BOM, which is then decoded as U+FEFF at the
-				// front of the string.
-				return Encoding.UTF8.GetString(memoryStream.ToArray());
+				// A UTF-8 BOM at the front of the bytes is dropped, so the string starts with the
+				// XML declaration.
+				return Encoding.UTF8.GetString(memoryStream.ToArray()).TrimStart('\uFEFF');
 			}
 		}
 	}

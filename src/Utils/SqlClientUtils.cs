@@ -240,9 +240,8 @@ namespace Daldevel.Utils
 		}
 
 		/// <summary>
-		/// A new connection is opened for every call. A transaction passed in belongs to another
-		/// connection, and SqlClient rejects a command whose transaction is not on its own
-		/// connection.
+		/// A new connection is opened for every call. A command given a transaction runs on the
+		/// transaction's own connection, as SqlClient requires.
 		/// </summary>
 		public static int ExecuteNonQuery(string sql, SqlParameter[] parameters, string connectionString, SqlTransaction transaction)
 		{
@@ -256,6 +255,7 @@ namespace Daldevel.Utils
 
 					if (transaction != null)
 					{
+						sqlCommand.Connection = transaction.Connection;
 						sqlCommand.Transaction = transaction;
 					}
 
@@ -298,6 +298,7 @@ namespace Daldevel.Utils
 
 					if (transaction != null)
 					{
+						sqlCommand.Connection = transaction.Connection;
 						sqlCommand.Transaction = transaction;
 					}
 
@@ -424,9 +425,9 @@ namespace Daldevel.Utils
 		public static DataSet GetTableFieldNames(string tableName, string connectionString)
 		{
 			SqlParameter sqlParameter = new SqlParameter("@TableName", tableName);
-			// The join on xtype alone can return more than one row per column, because
-			// user-defined types share the xtype of their base type.
-			return GetDataSet("SELECT   syscolumns.*, systypes.Name AS TypeName FROM SysColumns join systypes on (syscolumns.xtype = systypes.xtype)" +
+			// The join is on xusertype, which names one type each: user-defined types share the
+			// xtype of their base type.
+			return GetDataSet("SELECT   syscolumns.*, systypes.Name AS TypeName FROM SysColumns join systypes on (syscolumns.xusertype = systypes.xusertype)" +
 					  " WHERE   SysColumns.Id= object_id(@TableName)", new SqlParameter[] { sqlParameter }, false, connectionString);
 		}
 
@@ -638,9 +639,8 @@ namespace Daldevel.Utils
 			string masterConnectionString = ChangeConnectionStringDatabaseToMaster(connectionString);
 			KillDatabaseConnections(databaseName, masterConnectionString);
 
-			// This connects with the caller's string, not master. If that string names the target
-			// database, this session blocks the restore.
-			using (SqlConnection sqlConnection = new SqlConnection(connectionString))
+			// This connects to master too, so that this session does not use the target database.
+			using (SqlConnection sqlConnection = new SqlConnection(masterConnectionString))
 			{
 				sqlConnection.Open();
 
