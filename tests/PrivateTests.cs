@@ -124,21 +124,25 @@ namespace Tests
         }
 
         [Fact]
-        public void TreeViewXPRaisesPaintWhenShown()
+        public void TreeViewXPRaisesPaintAndResize()
         {
             bool painted = false;
+            bool resized = false;
             using (Form form = new Form())
             {
                 TreeViewXP tree = new TreeViewXP { Dock = DockStyle.Fill };
                 tree.Nodes.Add("root").Nodes.Add("child");
                 tree.Paint += delegate { painted = true; };
+                tree.Resize += delegate { resized = true; };
                 form.Controls.Add(tree);
                 form.Show();
                 tree.Refresh();
                 Application.DoEvents();
+                form.ClientSize = new Size(tree.Width + 40, tree.Height + 30);
                 form.Close();
             }
             Assert.True(painted);
+            Assert.True(resized);
         }
 
         [Fact]

@@ -105,6 +105,8 @@ namespace Daldevel.Private.Controls
                     internalGraphics = Graphics.FromImage(internalBitmap);
                 }
             }
+
+            base.OnResize(e);
         }
 
         protected override void WndProc(ref Message message)

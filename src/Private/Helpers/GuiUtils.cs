@@ -59,14 +59,14 @@ namespace Daldevel.Private.Helpers
                 return;
             }
 
-            // A left or top edge at or below 0 counts as off-screen, so a form sitting exactly at
-            // 0 is recentred.
-            if (aForm.Left <= 0 || aForm.Left >= Screen.FromControl(aForm).WorkingArea.Width)
+            // A left or top edge at or beyond the working area's own edge counts as off-screen, so
+            // a form sitting exactly on that edge is recentred.
+            if (aForm.Left <= Screen.FromControl(aForm).WorkingArea.Left || aForm.Left >= Screen.FromControl(aForm).WorkingArea.Right)
             {
                 WinFormsUtils.CenterScreen(aForm);
             }
 
-            if (aForm.Top <= 0 || aForm.Top >= Screen.FromControl(aForm).WorkingArea.Height)
+            if (aForm.Top <= Screen.FromControl(aForm).WorkingArea.Top || aForm.Top >= Screen.FromControl(aForm).WorkingArea.Bottom)
             {
                 WinFormsUtils.CenterScreen(aForm);
             }
