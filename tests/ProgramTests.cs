@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -228,6 +229,8 @@ namespace Tests
                         Thread.Sleep(500);
                         lock (events)
                             Assert.Single(events, "closed 5 0");
+                        // Closed connections leave the manager's list, buffers and all.
+                        Assert.Empty((List<ConnectionDetails>)typeof(ConnectionManager).GetField("fConnectionDetailList", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
                     }
                 }
                 finally

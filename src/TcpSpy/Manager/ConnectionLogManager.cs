@@ -21,7 +21,7 @@ namespace Daldevel.TcpSpy.Manager
 
             // If the folder is missing, the problem is reported in the main window and this
             // connection's lines are dropped. The append below is never attempted in that case.
-            if(Directory.Exists(Path.GetDirectoryName(Core.Options.OutputFileName)) == false)
+            if(Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(Core.Options.OutputFileName))) == false)
             {
                 Core.FrmMain.LogMessage(string.Format("Unable to log in file: [{0}]", Core.Options.OutputFileName));
                 return;

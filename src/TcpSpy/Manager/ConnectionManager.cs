@@ -98,7 +98,7 @@ namespace Daldevel.TcpSpy.Manager
 
 		/// <summary>
 		/// Only marks the connection for closing; the caller's finally block calls
-		/// VerifyConnection, which closes it. A socket error while opening returns without marking.
+		/// VerifyConnection, which closes it. A socket error while opening is logged and marks it.
 		/// A non-socket exception marks silently.
 		/// </summary>
 		private static void HandleConnectionError(Exception aEx, ConnectionDetails aConnectionDetails, ConnectionError aConnectionError)
@@ -110,6 +110,8 @@ namespace Daldevel.TcpSpy.Manager
 
 			if (aConnectionError == ConnectionError.OpenedError && socketEx != null)
 			{
+				OnError(socketEx);
+				aConnectionDetails.CanCloseConnection = true;
 				return;
 			}
 
@@ -123,9 +125,8 @@ namespace Daldevel.TcpSpy.Manager
 					return;
 				}
 
-				// A socket error outside the two codes above is logged before the connection is
-				// marked.
-				OnError(socketEx);
+				// A socket error outside the two codes above is logged below before the connection
+				// is marked.
 			}
 			else
 			{
@@ -407,9 +408,10 @@ namespace Daldevel.TcpSpy.Manager
 		}
 
 		/// <summary>
-		/// Marks the connection closed, which closes both sockets, stamps the end time and raises
-		/// ConnectionClosed. Both receive loops end here, so only the first call for a connection
-		/// does it. Disposed-object and invalid-operation exceptions raised meanwhile are ignored.
+		/// Marks the connection closed, which closes both sockets, drops it from the list, stamps
+		/// the end time and raises ConnectionClosed. Both receive loops end here, so only the first
+		/// call for a connection does it. Disposed-object and invalid-operation exceptions raised
+		/// meanwhile are ignored.
 		/// </summary>
 		public static void CloseConnection(ConnectionDetails aConnectionDetails)
 		{
@@ -423,6 +425,10 @@ namespace Daldevel.TcpSpy.Manager
 					if (aConnectionDetails.Closed)
 						return;
 					aConnectionDetails.Closed = true;
+				}
+				lock (fConnectionDetailList)
+				{
+					fConnectionDetailList.Remove(aConnectionDetails);
 				}
 				aConnectionDetails.EndTime = DateTime.Now;
 

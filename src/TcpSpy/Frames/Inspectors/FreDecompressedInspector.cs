@@ -141,11 +141,12 @@ namespace Daldevel.TcpSpy.Frames.Inspectors
 
 		/// <summary>
 		/// A null view clears both the text and the ratio. Data is decoded only when the view keeps
-		/// all data.
+		/// all data, and the ratio shows only for a body that was decoded.
 		/// </summary>
 		public override void LoadConnectionView(ConnectionView aConnectionView)
 		{
 			base.LoadConnectionView(aConnectionView);
+			lblRatio.Text = "";
 
 			if (aConnectionView == null)
 			{
