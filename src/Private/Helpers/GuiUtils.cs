@@ -60,13 +60,16 @@ namespace Daldevel.Private.Helpers
             }
 
             // A left or top edge at or beyond the working area's own edge counts as off-screen, so
-            // a form sitting exactly on that edge is recentred.
-            if (aForm.Left <= Screen.FromControl(aForm).WorkingArea.Left || aForm.Left >= Screen.FromControl(aForm).WorkingArea.Right)
+            // a form sitting exactly on that edge is recentred. Centring keeps the form on the same
+            // screen, so its working area is read once.
+            Rectangle workingArea = Screen.FromControl(aForm).WorkingArea;
+
+            if (aForm.Left <= workingArea.Left || aForm.Left >= workingArea.Right)
             {
                 WinFormsUtils.CenterScreen(aForm);
             }
 
-            if (aForm.Top <= Screen.FromControl(aForm).WorkingArea.Top || aForm.Top >= Screen.FromControl(aForm).WorkingArea.Bottom)
+            if (aForm.Top <= workingArea.Top || aForm.Top >= workingArea.Bottom)
             {
                 WinFormsUtils.CenterScreen(aForm);
             }
